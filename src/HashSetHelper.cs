@@ -22,14 +22,14 @@ namespace Skyline.Debug.Helpers.ClrMd
 
             _type = _heap.GetObjectType(address);
             _field_slots = _type.GetFieldByName("m_slots");
-            // The slot array type is read from the live m_slots object, so the set must already
-            // hold a non-null slot array when constructed.
+            // The slot array type is read from the live m_slots object; a set that has never held an
+            // item has none, and with m_lastIndex of 0 its slot fields are never read.
             _type_slots = _heap.GetObjectType((ulong)_field_slots.GetValue(_address_hashset));
             _field_lastIndex = _type.GetFieldByName("m_lastIndex");
             _field_count = _type.GetFieldByName("m_count");
 
-            _field_slot_hashcode = _type_slots.ComponentType.GetFieldByName("hashCode");
-            _field_slot_value = _type_slots.ComponentType.GetFieldByName("value");
+            _field_slot_hashcode = _type_slots?.ComponentType.GetFieldByName("hashCode");
+            _field_slot_value = _type_slots?.ComponentType.GetFieldByName("value");
         }
 
         public IEnumerable<ulong> EnumerateEntries()

@@ -17,7 +17,7 @@ namespace Skyline.Debug.Helpers.ClrMd.Stubs
         {
             var memory = new Dictionary<ulong, object>
             {
-                [HashSetAddress + 8] = SlotsAddress,
+                [HashSetAddress + 8] = slots.Length == 0 ? 0UL : SlotsAddress,
                 [HashSetAddress + 16] = lastIndex,
                 [HashSetAddress + 20] = slots.Count(slot => slot.hashCode >= 0),
             };
@@ -36,6 +36,7 @@ namespace Skyline.Debug.Helpers.ClrMd.Stubs
             var heap = Substitute.For<ClrHeap>();
             heap.GetObjectType(HashSetAddress).Returns(type_hashset);
             heap.GetObjectType(SlotsAddress).Returns(type_slots);
+            heap.GetObjectType(0).Returns((ClrType)null);
             return heap;
         }
 

@@ -13,6 +13,7 @@ namespace Skyline.Debug.Helpers.ClrMd.Tests
             var entries = new HashSetHelper(heap, FrameworkHeap.HashSetAddress).EnumerateEntries();
 
             Assert.Equal(new ulong[] { 0x5000, 0x5020 }, entries);
+            Assert.Empty(new HashSetHelper(FrameworkHeap.WithHashSet(0), FrameworkHeap.HashSetAddress).EnumerateEntries());
         }
     }
 }
